@@ -325,7 +325,8 @@ namespace Example
                 if (Shows(img) && img.texture != null && Place(img.rectTransform, out Rect r, out _))
                     shown.Add((r.y, r.x, $"image {img.texture.name} {r.x:0},{r.y:0} {r.width:0} {r.height:0}"));
             foreach (var (r, tex) in GUI.Drawn)
-                shown.Add((r.y, r.x, $"icon {Name(tex)} {r.x:0},{r.y:0} {r.width:0} {r.height:0}"));
+                if (r.xMax >= 0f && r.x <= UnityEngine.Screen.width && r.yMax >= 0f && r.y <= UnityEngine.Screen.height)
+                    shown.Add((r.y, r.x, $"icon {Name(tex)} {r.x:0},{r.y:0} {r.width:0} {r.height:0}"));
             var print = new StringBuilder();
             print.AppendLine(string.Format(Inv, "screen at {0:0.00} s", Time.unscaledTime));
             foreach (var s in shown.OrderBy(s => Math.Round(s.y)).ThenBy(s => s.x)) print.AppendLine(s.line);
