@@ -1,56 +1,50 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
 using Example;
-using Xunit;
-
-// One world at a time: the stand-ins print to the one console.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using Xunit.Sdk;
 
 namespace BoxInfo.Tests
 {
-    // Each test runs in a load context of its own, so the plug-in's and the stand-ins' statics
-    // start fresh, as in a newly started game.
+    // Each test's body runs in a process of its own, so the plug-in's and the stand-ins' statics
+    // start fresh as in a newly started game, and the plug-in's search of the loaded assemblies
+    // for LobbyCommands finds just one.
     internal static class Sandbox
     {
         /// <summary>
-        /// True when it ran the calling test in a fresh context, and the caller then stops; inside
-        /// that context false, and the test goes on. With ownFolder the plug-in's dll sits in a new
-        /// folder, so the sounds and textures folders beside it are the test's own.
+        /// Runs the body, a lambda of the test assembly, in a new process started on this
+        /// assembly. With ownFolder that process runs from a copy of the output folder, so the
+        /// sounds and textures folders beside the plug-in's dll are the test's own.
         /// </summary>
-        internal static bool Ran(object test, bool ownFolder = false, [CallerMemberName] string name = null)
+        internal static void Run(Action body, bool ownFolder = false)
         {
-            if (AssemblyLoadContext.GetLoadContext(typeof(Sandbox).Assembly) != AssemblyLoadContext.Default) return false;
-            string dir = AppContext.BaseDirectory, plugin = null;
+            string dir = AppContext.BaseDirectory;
             if (ownFolder)
             {
-                plugin = Directory.CreateTempSubdirectory("boxinfo").FullName;
-                File.Copy(Path.Combine(dir, "BoxInfo.dll"), Path.Combine(plugin, "BoxInfo.dll"));
+                string copy = Directory.CreateTempSubdirectory("boxinfo").FullName;
+                foreach (string f in Directory.GetFiles(dir)) File.Copy(f, Path.Combine(copy, Path.GetFileName(f)));
+                dir = copy;
             }
-            var context = new Context(dir, plugin);
-            Type type = context.LoadFromAssemblyPath(typeof(Sandbox).Assembly.Location).GetType(test.GetType().FullName);
-            try { type.GetMethod(name).Invoke(Activator.CreateInstance(type), null); }
-            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
-            finally { if (plugin != null) Directory.Delete(plugin, true); }
-            return true;
+            var start = new ProcessStartInfo(Environment.ProcessPath.EndsWith("dotnet") ? Environment.ProcessPath : "dotnet")
+            {
+                ArgumentList = { Path.Combine(dir, "BoxInfo.Tests.dll"), body.Method.MetadataToken.ToString() },
+                RedirectStandardOutput = true,
+            };
+            using Process child = Process.Start(start);
+            string said = child.StandardOutput.ReadToEnd();
+            child.WaitForExit();
+            if (ownFolder) Directory.Delete(dir, true);
+            if (child.ExitCode != 0) throw new XunitException(said);
         }
 
-        private class Context : AssemblyLoadContext
+        // The start of that process: the body named by its token, run on a new instance.
+        private static int Main(string[] args)
         {
-            private readonly string dir, plugin;
-            public Context(string dir, string plugin) { this.dir = dir; this.plugin = plugin; }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                // The test framework stays shared, so its asserts reach the runner.
-                if (name.Name.StartsWith("xunit")) return null;
-                if (plugin != null && name.Name == "BoxInfo") return LoadFromAssemblyPath(Path.Combine(plugin, "BoxInfo.dll"));
-                string path = Path.Combine(dir, name.Name + ".dll");
-                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
-            }
+            MethodBase body = typeof(Sandbox).Module.ResolveMethod(int.Parse(args[0]));
+            try { body.Invoke(body.IsStatic ? null : Activator.CreateInstance(body.DeclaringType, true), null); }
+            catch (TargetInvocationException e) { Console.WriteLine(e.InnerException); return 1; }
+            return 0;
         }
     }
 
