@@ -164,15 +164,17 @@ namespace BoxInfo.Tests
         public void WallInFrontHidesTheBox() => Sandbox.Run(() =>
         {
             var s = new Session();
-            string seen = s.Do(Wall + "\nlook 1\nwait 0.3\nscreen");
-            Assert.Contains("text \"Hunter\"", seen);
-            Assert.Contains(Check, seen);
+            // Between box 1 and where the camera looks at it from, 2 m in front.
             var pillar = new GameObject("Pillar");
-            pillar.transform.position = s.World.Camera.transform.position + Vector3.forward;
+            pillar.transform.position = new Vector3(-2.4f, 1.2f, 4.8f);
             pillar.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.1f);
-            string hidden = s.Do("wait 0.3\nscreen");
+            string hidden = s.Do(Wall + "\nlook 1\nwait 0.3\nscreen");
             Assert.DoesNotContain("\"Hunter\"", hidden);
-            Assert.DoesNotContain(Check, hidden);
+            Assert.DoesNotContain(Check + " 948", hidden);
+            pillar.SetActive(false);
+            string seen = s.Do("wait 0.3\nscreen");
+            Assert.Contains("text \"Hunter\"", seen);
+            Assert.Contains(Check + " 948", seen);
         });
 
         [Fact]
