@@ -40,6 +40,7 @@ namespace BoxInfo.Tests
             Assert.Null(At(later, "ALPHA"));
             Assert.NotNull(At(later, "GOLF"));
             Assert.Contains("No sounds folder at", s.Log);
+            Assert.DoesNotContain("[Sound]", s.Log);
         });
 
         [Fact]
