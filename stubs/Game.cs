@@ -31,7 +31,7 @@ public class ChatManager : MonoBehaviour
     private void Awake() => instance = this;
 }
 
-public enum InputKey { Back, Confirm }
+public enum InputKey { Back }
 
 public static class SemiFunc
 {

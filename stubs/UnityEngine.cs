@@ -20,7 +20,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
         public float magnitude => MathF.Sqrt(x * x + y * y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -476,10 +475,8 @@ namespace UnityEngine
 
     public class Coroutine { }
 
-    public class AsyncOperation
-    {
-        public bool isDone { get; internal set; } = true;
-    }
+    // Done as soon as it's made: nothing here waits.
+    public class AsyncOperation { }
 
     public class Transform : Component, IEnumerable
     {
@@ -491,8 +488,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT == null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
@@ -827,7 +822,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
         public void Apply() { }
@@ -1186,10 +1180,8 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public string url { get; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        internal UnityWebRequest(string url) => this.url = url;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -1205,7 +1197,7 @@ namespace UnityEngine.Networking
 
     public static class UnityWebRequestMultimedia
     {
-        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri);
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest();
     }
 
     public static class DownloadHandlerAudioClip
