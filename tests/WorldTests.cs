@@ -158,6 +158,10 @@ namespace BoxInfo.Tests
             PhotonNetwork.NetworkingClient.Deliver(new EventData { Code = 169, Sender = 2, CustomData = "Not from the host." });
             Assert.DoesNotContain("Not from the host.", s.Do("wait 0.2\nscreen"));
             Assert.Contains("sent 171 MasterClient true", s.Do("send 170 [\"Equip it?\", 10.0]\nwait 0.1\nkey Y\nsent"));
+            // A new scene: the boxes are gone, and the master is greeted again.
+            string scene = s.Do("scene\nwait 0.3\nscreen\nsent");
+            Assert.DoesNotContain("text ", scene);
+            Assert.Contains("sent 165 MasterClient null", scene);
         });
 
         [Fact]
