@@ -492,8 +492,8 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
-            Vector3 pos = position, scale = lossyScale;
-            Quaternion rot = rotation;
+            // The world pose is read only when it has to be kept.
+            (Vector3 pos, Quaternion rot, Vector3 scale) = worldPositionStays ? (position, rotation, lossyScale) : default;
             parentT?.children.Remove(this);
             parentT = p;
             p?.children.Add(this);
@@ -697,7 +697,7 @@ namespace UnityEngine
         {
             Vector3 d = direction.normalized;
             var hits = new List<RaycastHit>();
-            foreach (Collider c in Engine.Live.OfType<Collider>().ToList())
+            foreach (Collider c in Engine.Live.OfType<Collider>())
             {
                 if (c.destroyed || !c.enabled || !c.gameObject.activeInHierarchy || !c.gameObject.scene.IsValid()) continue;
                 if (c.isTrigger && query == QueryTriggerInteraction.Ignore) continue;
