@@ -608,9 +608,9 @@ internal class AvatarHeadshot
         // m. Example: a head 0.30 tall and 0.25 wide frames at 0.234 m.
         var Height = Mathf.Clamp(Mathf.Max(headBounds.size.y, Size) * 0.78f, 0.05f, 3f);
 
-        // Once the card has shown the head, a measurement far off the framed
-        // size is ignored and the framing is kept; close ones refit.
-        if (everFramed && (Height > headSize * 1.35f || Height < headSize * 0.75f))
+        // Once the card has shown a measured head, a measurement far off the
+        // framed size is ignored and the framing is kept; close ones refit.
+        if (everFramed && headSize > 0f && (Height > headSize * 1.35f || Height < headSize * 0.75f))
         {
             Plugin.Log.LogDebug($"Profile avatar: kept the framing (measured {Height:0.00} m vs {headSize:0.00} m).");
             framed = true;

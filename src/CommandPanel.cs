@@ -151,9 +151,9 @@ namespace BoxInfo
             else back.Clear();
             pendingProfile = null;
 
-            // A panel opened afresh, or the same text command again within ten seconds, starts over
-            // on the first page.
-            if (!IsOpen || (panel == null && data == null && command == cmd && Time.unscaledTime - openedAt < 10f)) { lines.Clear(); page = 0; }
+            // A panel opened afresh, another command, or the same text command again within ten
+            // seconds, starts over on the first page.
+            if (!IsOpen || command != cmd || (panel == null && data == null && Time.unscaledTime - openedAt < 10f)) { lines.Clear(); page = 0; }
 
             cmd = command ?? "";
             data = panel;

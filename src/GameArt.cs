@@ -145,7 +145,10 @@ namespace BoxInfo
                     // Textures are filtered by name first, so sprites are only created for names
                     // that are wanted.
                     if (t == null || !Wanted(Norm(t.name))) continue;
-                    Match(Norm(t.name), ToSprite(t));
+                    // A sprite no slot keeps is destroyed, so repeated searches don't pile them up.
+                    var sp = ToSprite(t);
+                    Match(Norm(t.name), sp);
+                    if (!Kept(sp)) UnityEngine.Object.Destroy(sp);
                 }
             }
             // Mod folder PNGs.
@@ -157,10 +160,12 @@ namespace BoxInfo
                     if (!Wanted(n)) continue;
                     var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                     // LoadImage resizes the 2×2 placeholder to the file's size. Files that fail to
-                    // decode are skipped.
-                    if (!tex.LoadImage(File.ReadAllBytes(path))) continue;
+                    // decode are skipped, and a texture no slot keeps is destroyed with its sprite.
+                    if (!tex.LoadImage(File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(tex); continue; }
                     tex.name = n;
-                    Match(n, ToSprite(tex));
+                    var sp = ToSprite(tex);
+                    Match(n, sp);
+                    if (!Kept(sp)) { UnityEngine.Object.Destroy(sp); UnityEngine.Object.Destroy(tex); }
                 }
             }
         }
@@ -219,6 +224,9 @@ namespace BoxInfo
             if (n == "counter_player_icon" || (n.Contains("semibot") && n.Contains("icon")))
             { if (Semibot == null) Semibot = sp; }
         }
+
+        /// <summary>Whether a slot holds this sprite.</summary>
+        static bool Kept(Sprite sp) { return Array.IndexOf(Box, sp) >= 0 || sp == Token || sp == Lock || sp == Arrow || sp == Close || sp == SteamProfile || sp == Crown || sp == MenuGradient || sp == LoadHourglass || sp == LoadCircle || sp == Semibot; }
 
         static Sprite ToSprite(Texture2D t)
         {
