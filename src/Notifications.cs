@@ -154,7 +154,7 @@ internal class Notifications : MonoBehaviour
 		{
 			// Leaving cards are skipped, so a fading card is never revived here and a new note is
 			// queued instead. The progress match below does not skip them.
-			Card card = instance?.cards.Find((Card c) => c.Note.Replace && c.Note.Title == titleText && !Leaving(c));
+			Card card = instance?.cards.Find(c => c.Note.Replace && c.Note.Title == titleText && !Leaving(c));
 			if (card != null)
 			{
 				instance.Refresh(card, note);
@@ -162,27 +162,27 @@ internal class Notifications : MonoBehaviour
 			}
 			// Only Header and Body of the queued note change. Its rarity, flags and queue position
 			// stay.
-			Note note2 = Waiting.Find((Note w) => w.Replace && w.Title == titleText);
-			if (note2 != null)
+			Note queued = Waiting.Find(w => w.Replace && w.Title == titleText);
+			if (queued != null)
 			{
-				note2.Body = bodyText;
-				note2.Header = headerText;
+				queued.Body = bodyText;
+				queued.Header = headerText;
 				return;
 			}
 		}
 		if (progress)
 		{
-			Card card2 = instance?.cards.Find((Card c) => c.Note.Progress && c.Note.Title == titleText);
-			if (card2 != null)
+			Card card = instance?.cards.Find(c => c.Note.Progress && c.Note.Title == titleText);
+			if (card != null)
 			{
-				instance.Refresh(card2, note);
+				instance.Refresh(card, note);
 				return;
 			}
-			Note note3 = Waiting.Find((Note w) => w.Progress && w.Title == titleText);
-			if (note3 != null)
+			Note queued = Waiting.Find(w => w.Progress && w.Title == titleText);
+			if (queued != null)
 			{
-				note3.Body = bodyText;
-				note3.Header = headerText;
+				queued.Body = bodyText;
+				queued.Header = headerText;
 				return;
 			}
 		}
@@ -190,16 +190,16 @@ internal class Notifications : MonoBehaviour
 		{
 			// An unlock supersedes progress for the same title. Queued progress notes are dropped
 			// and visible ones start fading.
-			Waiting.RemoveAll((Note w) => w.Progress && w.Title == titleText);
+			Waiting.RemoveAll(w => w.Progress && w.Title == titleText);
 			if (instance != null)
 			{
-				foreach (Card card3 in instance.cards)
+				foreach (Card card in instance.cards)
 				{
-					if (card3.Note.Progress && card3.Note.Title == titleText)
+					if (card.Note.Progress && card.Note.Title == titleText)
 					{
 						// With a zero hold, the progress card starts fading 0.35 s after ShownAt,
 						// which is at once if it is already fully in.
-						card3.HoldFor = 0f;
+						card.HoldFor = 0f;
 					}
 				}
 			}
@@ -235,7 +235,7 @@ internal class Notifications : MonoBehaviour
 		}
 		// Fading cards do not count toward the five, so new notes can appear while old ones fade
 		// out.
-		while (Waiting.Count > 0 && cards.Count((Card c) => !Leaving(c)) < 5)
+		while (Waiting.Count > 0 && cards.Count(c => !Leaving(c)) < MaxOnScreen)
 		{
 			Note note = Waiting[0];
 			Waiting.RemoveAt(0);
@@ -246,7 +246,7 @@ internal class Notifications : MonoBehaviour
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("Notification failed: " + ex.Message));
+				Plugin.Log.LogWarning("Notification failed: " + ex.Message);
 			}
 		}
 		if (cards.Count > 0)
@@ -259,7 +259,7 @@ internal class Notifications : MonoBehaviour
 	{
 		// A card counts as leaving once its slide-in and hold are over, even while it is still
 		// fading and on screen.
-		return Time.unscaledTime - c.ShownAt > 0.35f + c.HoldFor;
+		return Time.unscaledTime - c.ShownAt > InTime + c.HoldFor;
 	}
 
 	private void Build()
@@ -270,61 +270,61 @@ internal class Notifications : MonoBehaviour
 		Canvas canvas = root.AddComponent<Canvas>();
 		canvas.renderMode = RenderMode.ScreenSpaceOverlay;
 		canvas.sortingOrder = 1000;
-		CanvasScaler component = root.AddComponent<CanvasScaler>();
-		component.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+		CanvasScaler scaler = root.AddComponent<CanvasScaler>();
+		scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
 		// With height matching, the gaps and sizes are in 1080p units whatever the screen width.
-		component.referenceResolution = new Vector2(1920f, 1080f);
-		component.matchWidthOrHeight = 1f;
+		scaler.referenceResolution = new Vector2(1920f, 1080f);
+		scaler.matchWidthOrHeight = 1f;
 	}
 
 	private Card NewCard()
 	{
 		if (spare.Count > 0)
 		{
-			Card card = spare.Pop();
-			((Component)card.Panel).gameObject.SetActive(true);
-			card.Y = float.NaN;
-			return card;
+			Card reused = spare.Pop();
+			reused.Panel.gameObject.SetActive(true);
+			reused.Y = float.NaN;
+			return reused;
 		}
-		Card card2 = new Card();
-		GameObject gameObject = new GameObject("Notification", typeof(RectTransform));
-		gameObject.transform.SetParent(root.transform, worldPositionStays: false);
-		card2.Panel = (RectTransform)(object)gameObject.transform;
-		card2.Panel.anchorMin = (card2.Panel.anchorMax = new Vector2(1f, 0f));
-		card2.Panel.pivot = new Vector2(1f, 0f);
-		Image image = gameObject.AddComponent<Image>();
-		((Graphic)image).color = new Color(0f, 0f, 0f, 0.62f);
-		((Graphic)image).raycastTarget = false;
-		card2.Group = gameObject.AddComponent<CanvasGroup>();
-		card2.Group.blocksRaycasts = false;
-		card2.Group.interactable = false;
-		card2.Header = Text(card2.Panel, "Header", 28f, new Color(0.95f, 0.95f, 0.95f));
-		card2.Title = Text(card2.Panel, "Title", 52f, Color.white);
-		((TMP_Text)card2.Title).fontStyle = FontStyles.UpperCase;
-		card2.Body = Text(card2.Panel, "Body", 22f, new Color(0.9f, 0.9f, 0.9f));
-		return card2;
+		Card card = new Card();
+		GameObject go = new GameObject("Notification", typeof(RectTransform));
+		go.transform.SetParent(root.transform, worldPositionStays: false);
+		card.Panel = (RectTransform)go.transform;
+		card.Panel.anchorMin = card.Panel.anchorMax = new Vector2(1f, 0f);
+		card.Panel.pivot = new Vector2(1f, 0f);
+		Image image = go.AddComponent<Image>();
+		image.color = new Color(0f, 0f, 0f, 0.62f);
+		image.raycastTarget = false;
+		card.Group = go.AddComponent<CanvasGroup>();
+		card.Group.blocksRaycasts = false;
+		card.Group.interactable = false;
+		card.Header = Text(card.Panel, "Header", 28f, new Color(0.95f, 0.95f, 0.95f));
+		card.Title = Text(card.Panel, "Title", 52f, Color.white);
+		card.Title.fontStyle = FontStyles.UpperCase;
+		card.Body = Text(card.Panel, "Body", 22f, new Color(0.9f, 0.9f, 0.9f));
+		return card;
 	}
 
 	private static TextMeshProUGUI Text(RectTransform parent, string name, float size, Color color)
 	{
-		GameObject gameObject = new GameObject(name, typeof(RectTransform));
-		gameObject.transform.SetParent((Transform)parent, worldPositionStays: false);
-		TextMeshProUGUI textMeshProUGUI = gameObject.AddComponent<TextMeshProUGUI>();
-		((TMP_Text)textMeshProUGUI).fontSize = size;
-		((Graphic)textMeshProUGUI).color = color;
-		((Graphic)textMeshProUGUI).raycastTarget = false;
-		((TMP_Text)textMeshProUGUI).alignment = TextAlignmentOptions.TopLeft;
-		((TMP_Text)textMeshProUGUI).enableWordWrapping = true;
-		((TMP_Text)textMeshProUGUI).overflowMode = TextOverflowModes.Overflow;
-		RectTransform rectTransform = (RectTransform)(object)((Component)textMeshProUGUI).transform;
-		rectTransform.anchorMin = (rectTransform.anchorMax = new Vector2(0f, 1f));
-		rectTransform.pivot = new Vector2(0f, 1f);
-		return textMeshProUGUI;
+		GameObject go = new GameObject(name, typeof(RectTransform));
+		go.transform.SetParent(parent, worldPositionStays: false);
+		TextMeshProUGUI t = go.AddComponent<TextMeshProUGUI>();
+		t.fontSize = size;
+		t.color = color;
+		t.raycastTarget = false;
+		t.alignment = TextAlignmentOptions.TopLeft;
+		t.enableWordWrapping = true;
+		t.overflowMode = TextOverflowModes.Overflow;
+		RectTransform rt = (RectTransform)t.transform;
+		rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
+		rt.pivot = new Vector2(0f, 1f);
+		return t;
 	}
 
 	private void FindFont()
 	{
-		if ((Object)(object)font == (Object)null)
+		if (font == null)
 		{
 			font = Ui.Font;
 		}
@@ -332,7 +332,7 @@ internal class Notifications : MonoBehaviour
 
 	private void Begin(Note n)
 	{
-		if ((Object)(object)root == (Object)null)
+		if (root == null)
 		{
 			Build();
 		}
@@ -340,13 +340,13 @@ internal class Notifications : MonoBehaviour
 		Card card = NewCard();
 		card.Note = n;
 		// Without a found font, the TextMeshPro default stays.
-		if ((Object)(object)font != (Object)null)
+		if (font != null)
 		{
-			((TMP_Text)card.Title).font = (((TMP_Text)card.Body).font = font);
-			((TMP_Text)card.Header).font = font;
+			card.Title.font = card.Body.font = font;
+			card.Header.font = font;
 		}
 		Layout(card);
-		((Transform)(object)card.Panel).SetAsLastSibling();
+		card.Panel.SetAsLastSibling();
 		// Index 0 is the bottom slot, because Animate stacks cards upward from BottomGap in list
 		// order.
 		cards.Insert(0, card);
@@ -365,7 +365,7 @@ internal class Notifications : MonoBehaviour
 		// Longer bodies stay longer, one extra second per 30 characters, up to 6 s. Example: a
 		// 90-character body at 6 s holds for 9 s. Layout has already set the body text, so its
 		// length is the new note's.
-		card.HoldFor = (n.Progress ? ProgressSeconds.Value : (Seconds.Value + Mathf.Clamp(((TMP_Text)card.Body).text.Length / 30f, 0f, 6f)));
+		card.HoldFor = n.Progress ? ProgressSeconds.Value : Seconds.Value + Mathf.Clamp(card.Body.text.Length / 30f, 0f, 6f);
 	}
 
 	private void Refresh(Card c, Note n)
@@ -379,103 +379,102 @@ internal class Notifications : MonoBehaviour
 		// Pins ShownAt to the end of the slide-in, so an updated card neither slides in again nor
 		// keeps fading. A card still sliding in keeps its own timing. Example: refreshed 10 s
 		// after showing, with Seconds at 6, it fades from now + 6 s.
-		if (Time.unscaledTime - c.ShownAt > 0.35f)
+		if (Time.unscaledTime - c.ShownAt > InTime)
 		{
-			c.ShownAt = Time.unscaledTime - 0.35f;
+			c.ShownAt = Time.unscaledTime - InTime;
 		}
 		// Unlike Begin, this adds no extra time for body length.
-		c.HoldFor = (n.Progress ? ProgressSeconds.Value : Seconds.Value);
+		c.HoldFor = n.Progress ? ProgressSeconds.Value : Seconds.Value;
 	}
 
 	private void Layout(Card c)
 	{
 		Note note = c.Note;
-		float value = Scale.Value;
-		((TMP_Text)c.Header).text = note.Header ?? "";
-		((TMP_Text)c.Title).text = note.Title;
-		((Graphic)c.Title).color = RarityColor(note.Rarity);
-		((TMP_Text)c.Body).text = note.Body ?? "";
-		((TMP_Text)c.Header).fontSize = 28f * value;
-		((TMP_Text)c.Title).fontSize = 52f * value;
-		((TMP_Text)c.Body).fontSize = 22f * value;
-		float num = 10f * value;
-		float num2 = 6f * value;
-		float num3 = 640f * value;
-		float num4 = Mathf.Max(((TMP_Text)c.Header).GetPreferredValues(((TMP_Text)c.Header).text).x, ((TMP_Text)c.Title).GetPreferredValues(((TMP_Text)c.Title).text).x);
-		if (((TMP_Text)c.Body).text.Length > 0)
+		float scale = Scale.Value;
+		c.Header.text = note.Header ?? "";
+		c.Title.text = note.Title;
+		c.Title.color = RarityColor(note.Rarity);
+		c.Body.text = note.Body ?? "";
+		c.Header.fontSize = 28f * scale;
+		c.Title.fontSize = 52f * scale;
+		c.Body.fontSize = 22f * scale;
+		float padX = 10f * scale;
+		float padY = 6f * scale;
+		float maxBodyWidth = 640f * scale;
+		float width = Mathf.Max(c.Header.GetPreferredValues(c.Header.text).x, c.Title.GetPreferredValues(c.Title.text).x);
+		if (c.Body.text.Length > 0)
 		{
 			// Only the body is capped, at 640 × Size, so long bodies wrap while a long header or
 			// title widens the panel.
-			num4 = Mathf.Max(num4, Mathf.Min(((TMP_Text)c.Body).GetPreferredValues(((TMP_Text)c.Body).text).x, num3));
+			width = Mathf.Max(width, Mathf.Min(c.Body.GetPreferredValues(c.Body.text).x, maxBodyWidth));
 		}
 		// Rounding up plus 2 units of slack keeps the measured text from wrapping at exactly its
 		// preferred width.
-		num4 = Mathf.Ceil(num4) + 2f;
-		float y = ((TMP_Text)c.Header).GetPreferredValues(((TMP_Text)c.Header).text, num4, 0f).y;
-		float y2 = ((TMP_Text)c.Title).GetPreferredValues(((TMP_Text)c.Title).text, num4, 0f).y;
+		width = Mathf.Ceil(width) + 2f;
+		float headerHeight = c.Header.GetPreferredValues(c.Header.text, width, 0f).y;
+		float titleHeight = c.Title.GetPreferredValues(c.Title.text, width, 0f).y;
 		// An empty body takes no height.
-		float y3 = ((((TMP_Text)c.Body).text.Length > 0) ? ((TMP_Text)c.Body).GetPreferredValues(((TMP_Text)c.Body).text, num4, 0f).y : 0f);
-		float num5 = -num2;
-		Place(c.Header, num, num5, num4, y);
+		float bodyHeight = c.Body.text.Length > 0 ? c.Body.GetPreferredValues(c.Body.text, width, 0f).y : 0f;
+		float y = -padY;
+		Place(c.Header, padX, y, width, headerHeight);
 		// The title is pulled up 4 × Size to overlap the header's line spacing.
-		num5 -= y - 4f * value;
-		Place(c.Title, num, num5, num4, y2);
-		num5 -= y2;
-		Place(c.Body, num, num5, num4, y3);
-		num5 -= y3;
-		c.Height = (0f - num5) + num2;
-		c.Panel.sizeDelta = new Vector2(num4 + num * 2f, c.Height);
+		y -= headerHeight - 4f * scale;
+		Place(c.Title, padX, y, width, titleHeight);
+		y -= titleHeight;
+		Place(c.Body, padX, y, width, bodyHeight);
+		y -= bodyHeight;
+		c.Height = -y + padY;
+		c.Panel.sizeDelta = new Vector2(width + padX * 2f, c.Height);
 	}
 
 	private static void Place(TextMeshProUGUI t, float x, float y, float w, float h)
 	{
-		RectTransform rectTransform = (RectTransform)(object)((TMP_Text)t).transform;
-		rectTransform.anchoredPosition = new Vector2(x, y);
-		rectTransform.sizeDelta = new Vector2(w, h);
+		RectTransform rt = (RectTransform)t.transform;
+		rt.anchoredPosition = new Vector2(x, y);
+		rt.sizeDelta = new Vector2(w, h);
 	}
 
 	private void Animate()
 	{
-		float unscaledTime = Time.unscaledTime;
+		float now = Time.unscaledTime;
 		// Frame-rate-independent smoothing. At 60 fps the factor is about 0.18 of the remaining
 		// distance per frame.
-		float num = 1f - Mathf.Exp(-12f * Time.unscaledDeltaTime);
-		float value = BottomGap.Value;
+		float ease = 1f - Mathf.Exp(-12f * Time.unscaledDeltaTime);
+		float slot = BottomGap.Value;
 		for (int i = 0; i < cards.Count; i++)
 		{
 			Card card = cards[i];
-			float num2 = unscaledTime - card.ShownAt;
-			if (num2 >= 0.35f + card.HoldFor + 0.6f)
+			float age = now - card.ShownAt;
+			if (age >= InTime + card.HoldFor + OutTime)
 			{
-				((Component)card.Panel).gameObject.SetActive(false);
+				card.Panel.gameObject.SetActive(false);
 				spare.Push(card);
 				// Decrement so the next card, shifted into this index, is not skipped.
 				cards.RemoveAt(i--);
 				continue;
 			}
-			float num3 = 0f;
-			float num4 = 1f;
-			if (num2 < 0.35f)
+			float slide = 0f;
+			float alpha = 1f;
+			if (age < InTime)
 			{
 				// Cubic ease-out for the slide-in. The card starts 120 units right of its slot and
 				// fully transparent.
-				float num5 = 1f - Mathf.Pow(1f - num2 / 0.35f, 3f);
-				num3 = (1f - num5) * 120f;
-				num4 = num5;
+				float t = 1f - Mathf.Pow(1f - age / InTime, 3f);
+				slide = (1f - t) * 120f;
+				alpha = t;
 			}
-			else if (num2 > 0.35f + card.HoldFor)
+			else if (age > InTime + card.HoldFor)
 			{
-				num4 = 1f - (num2 - 0.35f - card.HoldFor) / 0.6f;
+				alpha = 1f - (age - InTime - card.HoldFor) / OutTime;
 			}
-			float num6 = value;
 			// NaN marks a newly shown or reused card, which snaps into its slot instead of gliding
 			// up from zero.
-			card.Y = (float.IsNaN(card.Y) ? num6 : Mathf.Lerp(card.Y, num6, num));
-			card.Panel.anchoredPosition = new Vector2(0f - RightGap.Value + num3, card.Y);
-			card.Group.alpha = num4;
+			card.Y = float.IsNaN(card.Y) ? slot : Mathf.Lerp(card.Y, slot, ease);
+			card.Panel.anchoredPosition = new Vector2(-RightGap.Value + slide, card.Y);
+			card.Group.alpha = alpha;
 			// Cards above a fading card start sliding down once its alpha drops below 2/3. At
 			// alpha 0.5 the card still reserves 0.75 of its height plus spacing.
-			value += (card.Height + 8f * Scale.Value) * Mathf.Clamp01(num4 * 1.5f);
+			slot += (card.Height + Spacing * Scale.Value) * Mathf.Clamp01(alpha * 1.5f);
 		}
 	}
 
@@ -486,7 +485,7 @@ internal class Notifications : MonoBehaviour
 			// Set before loading, so loading is tried only once even if the folder is missing.
 			// Later calls from PlayClip do nothing.
 			soundsLoaded = true;
-			((MonoBehaviour)this).StartCoroutine(LoadSoundsRoutine());
+			StartCoroutine(LoadSoundsRoutine());
 		}
 	}
 
@@ -494,7 +493,7 @@ internal class Notifications : MonoBehaviour
 	{
 		if (string.IsNullOrEmpty(SoundsFolder) || !Directory.Exists(SoundsFolder))
 		{
-			Plugin.Log.LogWarning((object)("No sounds folder at " + SoundsFolder + "; pop-ups will be silent."));
+			Plugin.Log.LogWarning("No sounds folder at " + SoundsFolder + "; pop-ups will be silent.");
 			yield break;
 		}
 		(string, AudioType)[] formats = [(".wav", AudioType.WAV), (".ogg", AudioType.OGGVORBIS), (".mp3", AudioType.MPEG)];
@@ -504,22 +503,20 @@ internal class Notifications : MonoBehaviour
 		{
 			string path = null;
 			AudioType type = AudioType.WAV;
-			ValueTuple<string, AudioType>[] array = formats;
-			for (int l = 0; l < array.Length; l++)
+			foreach (var (ext, audioType) in formats)
 			{
 				// Extensions are tried in this order and the first existing file wins.
-				var (ext, audioType) = array[l];
-				string text = Path.Combine(SoundsFolder, ClipNames[k] + ext);
-				if (File.Exists(text))
+				string candidate = Path.Combine(SoundsFolder, ClipNames[k] + ext);
+				if (File.Exists(candidate))
 				{
-					path = text;
+					path = candidate;
 					type = audioType;
 					break;
 				}
 			}
 			if (path == null)
 			{
-				Plugin.Log.LogWarning((object)("Missing sound: " + Path.Combine(SoundsFolder, ClipNames[k]) + ".wav"));
+				Plugin.Log.LogWarning("Missing sound: " + Path.Combine(SoundsFolder, ClipNames[k]) + ".wav");
 				continue;
 			}
 			AudioClip clip = null;
@@ -540,10 +537,10 @@ internal class Notifications : MonoBehaviour
 				}
 				else
 				{
-					Plugin.Log.LogDebug((object)("Unity couldn't decode " + path + ": " + req.error));
+					Plugin.Log.LogDebug("Unity couldn't decode " + path + ": " + req.error);
 				}
 			}
-			if ((Object)(object)clip == (Object)null || clip.length <= 0f)
+			if (clip == null || clip.length <= 0f)
 			{
 				// Falls back to Wav.Load only for .wav files that Unity did not decode or that
 				// came back empty.
@@ -555,18 +552,18 @@ internal class Notifications : MonoBehaviour
 					}
 					catch (Exception ex)
 					{
-						Plugin.Log.LogWarning((object)("Couldn't read " + path + ": " + ex.Message));
+						Plugin.Log.LogWarning("Couldn't read " + path + ": " + ex.Message);
 					}
 				}
 			}
-			if ((Object)(object)clip == (Object)null || clip.length <= 0f)
+			if (clip == null || clip.length <= 0f)
 			{
-				Plugin.Log.LogWarning((object)("Couldn't load " + path + "."));
+				Plugin.Log.LogWarning("Couldn't load " + path + ".");
 				continue;
 			}
-			((Object)clip).name = ClipNames[k];
+			clip.name = ClipNames[k];
 			Clips[k] = clip;
-			Plugin.Log.LogInfo((object)$"Reward sound '{ClipNames[k]}': {clip.length:0.00}s, {clip.channels} ch, {clip.frequency} Hz, loudness {Peak(clip):0.00}.");
+			Plugin.Log.LogInfo($"Reward sound '{ClipNames[k]}': {clip.length:0.00}s, {clip.channels} ch, {clip.frequency} Hz, loudness {Peak(clip):0.00}.");
 		}
 	}
 
@@ -576,15 +573,14 @@ internal class Notifications : MonoBehaviour
 		{
 			// Reads at most 2,000,000 samples. Returns -1 if reading fails, and that value is
 			// logged as loudness.
-			float[] array = new float[Mathf.Min(clip.samples * clip.channels, 2000000)];
-			clip.GetData(array, 0);
-			float num = 0f;
-			float[] array2 = array;
-			foreach (float num2 in array2)
+			float[] samples = new float[Mathf.Min(clip.samples * clip.channels, 2000000)];
+			clip.GetData(samples, 0);
+			float peak = 0f;
+			foreach (float sample in samples)
 			{
-				num = Mathf.Max(num, Mathf.Abs(num2));
+				peak = Mathf.Max(peak, Mathf.Abs(sample));
 			}
-			return num;
+			return peak;
 		}
 		catch
 		{
@@ -603,7 +599,7 @@ internal class Notifications : MonoBehaviour
 		List<int> list = [];
 		for (int i = 4; i < 7; i++)
 		{
-			if ((Object)(object)Clips[i] != (Object)null)
+			if (Clips[i] != null)
 			{
 				list.Add(i);
 			}
@@ -633,16 +629,16 @@ internal class Notifications : MonoBehaviour
 		{
 			LoadSounds();
 			AudioClip audioClip = Clips[index];
-			if ((Object)(object)audioClip == (Object)null)
+			if (audioClip == null)
 			{
-				Plugin.Log.LogDebug((object)"Reward sound not loaded (yet).");
+				Plugin.Log.LogDebug("Reward sound not loaded (yet).");
 				return;
 			}
-			if ((Object)(object)source == (Object)null)
+			if (source == null)
 			{
-				GameObject gameObject = new GameObject("BoxInfo Audio");
-				Object.DontDestroyOnLoad(gameObject);
-				source = gameObject.AddComponent<AudioSource>();
+				GameObject go = new GameObject("BoxInfo Audio");
+				Object.DontDestroyOnLoad(go);
+				source = go.AddComponent<AudioSource>();
 				source.playOnAwake = false;
 				source.spatialBlend = 0f;
 				source.priority = 0;
@@ -655,15 +651,15 @@ internal class Notifications : MonoBehaviour
 			}
 			// The game's mixer group is looked up only while none is set, so a failed lookup is
 			// retried on the next sound.
-			if (GameVolume.Value && (Object)(object)source.outputAudioMixerGroup == (Object)null)
+			if (GameVolume.Value && source.outputAudioMixerGroup == null)
 			{
 				try
 				{
-					AudioManager value = Traverse.Create(typeof(AudioManager)).Field("instance").GetValue<AudioManager>();
-					AudioMixerGroup audioMixerGroup = (((Object)(object)value != (Object)null) ? Traverse.Create(value).Field("SoundMasterGroup").GetValue<AudioMixerGroup>() : null);
-					if ((Object)(object)audioMixerGroup != (Object)null)
+					AudioManager audio = Traverse.Create(typeof(AudioManager)).Field("instance").GetValue<AudioManager>();
+					AudioMixerGroup group = audio != null ? Traverse.Create(audio).Field("SoundMasterGroup").GetValue<AudioMixerGroup>() : null;
+					if (group != null)
 					{
-						source.outputAudioMixerGroup = audioMixerGroup;
+						source.outputAudioMixerGroup = group;
 					}
 				}
 				catch
@@ -677,11 +673,11 @@ internal class Notifications : MonoBehaviour
 			// Source volume stays 1. The configured volume is applied per shot.
 			source.volume = 1f;
 			source.PlayOneShot(audioClip, Volume.Value);
-			Plugin.Log.LogDebug((object)("Played reward sound " + ((Object)audioClip).name + "."));
+			Plugin.Log.LogDebug("Played reward sound " + audioClip.name + ".");
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogWarning((object)("Reward sound failed: " + ex.Message));
+			Plugin.Log.LogWarning("Reward sound failed: " + ex.Message);
 		}
 	}
 
