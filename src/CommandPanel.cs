@@ -237,7 +237,7 @@ namespace BoxInfo
             // Kept above anything else added to the canvas later.
             frame.SetAsLastSibling();
 
-            bool chat = Plugin.ChatIsOpen();
+            bool chat = Plugin.ChatOpen();
             // The panel is a modal screen, and Esc and the X both mean close it rather than
             // open the pause menu on top.
             KeepEscFromPausing(0.25f);

@@ -48,8 +48,8 @@ namespace BoxInfo
         /// <summary>
         /// Destroyed Unity objects compare equal to null. Scan removes those keys.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<PhysGrabObject, WallBox> boxes = new System.Collections.Generic.Dictionary<PhysGrabObject, WallBox>();
-        private readonly System.Collections.Generic.Dictionary<PhysGrabObject, string> StatusCache = new System.Collections.Generic.Dictionary<PhysGrabObject, string>();
+        private readonly Dictionary<PhysGrabObject, WallBox> boxes = new Dictionary<PhysGrabObject, WallBox>();
+        private readonly Dictionary<PhysGrabObject, string> StatusCache = new Dictionary<PhysGrabObject, string>();
         private ConfigEntry<KeyCode> useKey;
         private WallBox lookedBox;
         /// <summary>
@@ -76,7 +76,7 @@ namespace BoxInfo
         private string trackTitle;
         private string trackProgress;
         private string trackHow;
-        private UnityEngine.Texture2D checkTex, starTex, ringTex;
+        private Texture2D checkTex, starTex, ringTex;
         private float markerLogAt;
         private int lastBoxCount = -1, lastStateCount = -1, lastVisibleCount = -1;
         /// <summary>
@@ -241,8 +241,8 @@ namespace BoxInfo
             if (lookedBox == null) return "";
             if (lookedBox.Kind == "drone") return "[" + useKey.Value + "] Unequip all";
             if (string.IsNullOrEmpty(lookedBox.Id)) return "";
-            bool y = tracked.Value == lookedBox.Kind + ":" + lookedBox.Id;
-            return "[" + useKey.Value + "] Equip / unequip      [" + trackKey.Value + "] " + (y ? "Stop tracking" : "Track progress");
+            bool tracking = tracked.Value == lookedBox.Kind + ":" + lookedBox.Id;
+            return "[" + useKey.Value + "] Equip / unequip      [" + trackKey.Value + "] " + (tracking ? "Stop tracking" : "Track progress");
         }
 
         // Reads the tag off a wall box once and keeps it, since the instantiation data
@@ -265,7 +265,7 @@ namespace BoxInfo
         private void Scan()
         {
             // Drop boxes whose object has gone.
-            var gone = new System.Collections.Generic.List<PhysGrabObject>();
+            var gone = new List<PhysGrabObject>();
             // Collected first, because removing keys while enumerating the dictionary would throw.
             foreach (PhysGrabObject k in boxes.Keys) if (k == null) gone.Add(k);
             foreach (PhysGrabObject k in gone) { ReleaseLabel(boxes[k]); boxes.Remove(k); StatusCache.Remove(k); }
@@ -444,7 +444,7 @@ namespace BoxInfo
             {
                 if (d[0] is int[] ids)
                 {
-                    var by = new System.Collections.Generic.Dictionary<int, WallBox>();
+                    var by = new Dictionary<int, WallBox>();
                     // Boxes with no view id can't be matched here.
                     foreach (WallBox w in boxes.Values) if (w.View > 0) by[w.View] = w;
                     for (int i = 0; i < ids.Length && i < got.Length; i++)
@@ -453,10 +453,10 @@ namespace BoxInfo
                 }
             }
             else return;
-            if (!(d[0] is GameObject[] boxes2)) return;
-            for (int i = 0; i < boxes2.Length && i < got.Length; i++)
+            if (!(d[0] is GameObject[] objects)) return;
+            for (int i = 0; i < objects.Length && i < got.Length; i++)
             {
-                PhysGrabObject pg = boxes2[i] != null ? boxes2[i].GetComponent<PhysGrabObject>() : null;
+                PhysGrabObject pg = objects[i] != null ? objects[i].GetComponent<PhysGrabObject>() : null;
                 // Through BoxFor, so a box seen here before Scan reached it is registered too.
                 WallBox w = BoxFor(pg);
                 if (w != null) w.State = got[i];
@@ -468,17 +468,17 @@ namespace BoxInfo
             Camera cam = Camera.main;
             if (cam == null || (!markersOn.Value && !namesOn.Value)) return;
             Vector3 me = cam.transform.position;
-            float lootRange = markersOn.Value ? markerDistance.Value : 0f;
+            float markerRange = markersOn.Value ? markerDistance.Value : 0f;
             float nameRange = namesOn.Value ? nameDistance.Value : 0f;
-            int seen = 0, loot = 0;
+            int owned = 0, inView = 0;
             foreach (WallBox w in boxes.Values)
             {
                 w.Visible = false;
                 w.NameVisible = false;
                 if (w.Pgo == null) continue;
-                if (w.State >= 1) seen++;
+                if (w.State >= 1) owned++;
                 // Boxes you have use the larger of the two ranges. The rest only show names.
-                float range = Mathf.Max(w.State >= 1 ? lootRange : 0f, nameRange);
+                float range = Mathf.Max(w.State >= 1 ? markerRange : 0f, nameRange);
                 if (range <= 0f) continue;
                 // A cheap check from the object's position, with 3 m slack, before the box is
                 // measured again.
@@ -507,17 +507,17 @@ namespace BoxInfo
                 }
                 if (blocked) continue;
                 w.Dist = dist;
-                w.Visible = w.State >= 1 && dist <= lootRange;
+                w.Visible = w.State >= 1 && dist <= markerRange;
                 w.NameVisible = dist <= nameRange;
-                if (w.Visible) loot++;
+                if (w.Visible) inView++;
             }
             // Logged only when the counts change, and at most once every 5 s.
-            if ((boxes.Count != lastBoxCount || seen != lastStateCount || (loot > 0) != (lastVisibleCount > 0))
+            if ((boxes.Count != lastBoxCount || owned != lastStateCount || (inView > 0) != (lastVisibleCount > 0))
                 && Time.unscaledTime >= markerLogAt)
             {
                 markerLogAt = Time.unscaledTime + 5f;
-                lastBoxCount = boxes.Count; lastStateCount = seen; lastVisibleCount = loot;
-                Log.LogInfo("Markers: " + boxes.Count + " wall boxes found, " + seen + " you have, " + loot + " in view.");
+                lastBoxCount = boxes.Count; lastStateCount = owned; lastVisibleCount = inView;
+                Log.LogInfo("Markers: " + boxes.Count + " wall boxes found, " + owned + " you have, " + inView + " in view.");
             }
         }
 
@@ -563,8 +563,8 @@ namespace BoxInfo
         private void OnWillRenderCanvases()
         {
             // The event can fire more than once a frame. The labels are laid out once per frame.
-            if (UnityEngine.Time.frameCount == nameFrame) return;
-            nameFrame = UnityEngine.Time.frameCount;
+            if (Time.frameCount == nameFrame) return;
+            nameFrame = Time.frameCount;
             try { UpdateNameLabels(); } catch (Exception ex) { Log.LogDebug("Names: " + ex.Message); }
         }
 
@@ -590,7 +590,7 @@ namespace BoxInfo
             Camera cam = Camera.main;
             bool want = namesOn.Value && cam != null && LocalInTruck();
             // A full fade in or out takes 0.3 s.
-            float step = UnityEngine.Time.unscaledDeltaTime / 0.3f;
+            float step = Time.unscaledDeltaTime / 0.3f;
             // Screen pixels to the 1080-high units the labels are placed in. At 2160 p that's 0.5.
             float scale = 1080f / Mathf.Max(1f, Screen.height);
 

@@ -368,12 +368,11 @@ namespace BoxInfo
             catch { }
         }
 
-        internal static bool ChatIsOpen() => ChatOpen();
         /// <summary>
         /// Reads ChatManager's instance and chatActive fields by reflection. Any failure counts as
         /// chat closed.
         /// </summary>
-        private static bool ChatOpen()
+        internal static bool ChatOpen()
         {
             try
             {
@@ -594,9 +593,7 @@ namespace BoxInfo
             lookCard.Visible = showLook;
             if (showLook)
             {
-                var split = SplitTitle(title);
-                string name = split.name;
-                string kind = split.kind;
+                var (name, kind) = SplitTitle(title);
                 lookCard.Set(new[] {
                     new Ui.Line(string.IsNullOrEmpty(percent) ? kind : kind + "  |  " + percent, 22f * k, soft),
                     new Ui.Line(name, 44f * k, RarityColor(rarity), true),
