@@ -401,7 +401,7 @@ namespace BoxInfo
                     for (int k = 1; k < parts.Length; k++)
                         if (!string.IsNullOrWhiteSpace(parts[k]))
                             rows.Add(new Ui.Line(parts[k], k == 1 ? 18f : 20f, k == 1 ? Dim : Light, false, false));
-                    tipCard.Set(rows, 440f, 0f, rarity < 0 ? (Color?)null : RarityColor(rarity));
+                    tipCard.Set(rows, 440f, 0f, rarity < 0 ? null : RarityColor(rarity));
                 }
                 // Logged only once for the life of this panel.
                 if (!tipLogged)
@@ -926,8 +926,7 @@ namespace BoxInfo
                     Pic(content, GameArt.SteamProfile, px + (prW - 46f) / 2f, py + (prH - 46f) / 2f, 46, 46, Color.white);
                 else
                     Label(content, "PROFILE", 16, Color.white, px, py + 17, prW, 22, TextAlignmentOptions.Top);
-                var steamID = id;
-                clicks.Add((new Rect(px, py, prW, prH), () => OpenProfile(steamID),
+                clicks.Add((new Rect(px, py, prW, prH), () => OpenProfile(id),
                     Snd.Confirm));
                 tips.Add((new Rect(px, py, prW, prH), "Open " + sn + "'s profile", -1));
             }
@@ -1132,15 +1131,15 @@ namespace BoxInfo
 
                 // Share of the total weight. Weights 60, 25, 10, 5 give 60%, and with no weight at
                 // all each rarity shows 25%.
-                float per1 = rolling > 0 ? w[rar] * 100f / rolling : 100f / 4;
-                Label(content, Pct(per1), 42, White, 410, y + 18, 160, 52, TextAlignmentOptions.TopLeft);
+                float chance = rolling > 0 ? w[rar] * 100f / rolling : 100f / 4;
+                Label(content, Pct(chance), 42, White, 410, y + 18, 160, 52, TextAlignmentOptions.TopLeft);
 
-                float show = Floats("lvl", 4)[rar];
+                float show = lvl[rar];
                 Fill(content, 590, y + 26, 320, 14, new Color(1, 1, 1, 0.16f));
                 // show is a percentage, 0 to 100, so it is scaled to 0 to 1 for the bar.
                 if (show > 0) Fill(content, 590, y + 26, 320 * Mathf.Clamp01(show / 100f), 14, col);
                 Label(content, Pct(show) + " of levels", 20, new Color(0.9f, 0.91f, 0.93f), 590, y + 46, 320, 26, TextAlignmentOptions.TopLeft);
-                Label(content, $"{Floats("avg", 4)[rar]:0.00} a level", 18, Dim, 590, y + 4, 320, 22, TextAlignmentOptions.TopRight);
+                Label(content, $"{avg[rar]:0.00} a level", 18, Dim, 590, y + 4, 320, 22, TextAlignmentOptions.TopRight);
 
                 int limit = pity[rar], missed = since[rar];
                 // A guarantee applies only with a limit and a weight that lets the rarity roll.
@@ -1157,7 +1156,7 @@ namespace BoxInfo
                 else
                     Label(content, w[rar] > 0 ? "no guarantee" : "never picked", 20, Dim, 950, y + 30, 240, 26, TextAlignmentOptions.TopLeft);
 
-                tips.Add((new Rect(28, y, PW - 56, 90), names[rar] + "\n" + Pct(per1)
+                tips.Add((new Rect(28, y, PW - 56, 90), names[rar] + "\n" + Pct(chance)
                     + " chance for each box to be " + RarityName(rar).ToLowerInvariant() + ".\n"
                     + $"Counting pity and legendary events, {Pct(show)} of levels have at least one ({avg[rar]:0.00} per level on average).", rar));
             }
@@ -1219,12 +1218,12 @@ namespace BoxInfo
                 int idx = page * 6 + i;
                 if (idx >= lv.Length) break;
                 float y = 116 + i * 88;
-                int kind = At(k, idx);
+                int levelKind = At(k, idx);
                 // Kind 1 is drawn with the gold LEGENDARY row, and kind 2 hides every box.
-                bool ultra = kind == 1, legKind = kind == 2;
+                bool legendary = levelKind == 1, surprise = levelKind == 2;
                 // a legendary level gets a gold row
-                Fill(content, 28, y, PW - 56, 78, ultra ? new Color(Gold.r, Gold.g, Gold.b, 0.10f) : new Color(1, 1, 1, 0.063f));
-                if (ultra) Fill(content, 28, y, 4, 78, Gold);
+                Fill(content, 28, y, PW - 56, 78, legendary ? new Color(Gold.r, Gold.g, Gold.b, 0.10f) : new Color(1, 1, 1, 0.063f));
+                if (legendary) Fill(content, 28, y, 4, 78, Gold);
 
                 Label(content, $"LEVEL {lv[idx]}", 30, White, 48, y + 20, 200, 40, TextAlignmentOptions.TopLeft);
                 var counts = new int[4];
@@ -1233,7 +1232,7 @@ namespace BoxInfo
                     int rar = At(r, idx * per + j);
                     float x = 260 + j * 120;
                     // A negative rarity hides that single box as well.
-                    if (legKind || rar < 0)
+                    if (surprise || rar < 0)
                     {
                         // Hidden: a dark square with the lock on it
                         Fill(content, x + 8, y + 10, 92, 58, new Color(1, 1, 1, 0.04f));
@@ -1252,16 +1251,16 @@ namespace BoxInfo
                 for (int rar = 3; rar >= 0; rar--)
                     if (counts[rar] > 0)
                         tally.Add($"<color=#{ColorUtility.ToHtmlStringRGB(RarityColor(rar))}>{counts[rar]} {RarityName(rar).ToLowerInvariant()}</color>");
-                var what = Label(content, legKind ? "??? (a surprise)" : string.Join("   ", tally),
-                    20, legKind ? Dim : White, 640, y + 26, 380, 28, TextAlignmentOptions.TopLeft);
+                var what = Label(content, surprise ? "??? (a surprise)" : string.Join("   ", tally),
+                    20, surprise ? Dim : White, 640, y + 26, 380, 28, TextAlignmentOptions.TopLeft);
                 // Label turns rich text off, and the colour tags need it on.
                 what.richText = true;
 
-                if (ultra || legKind || (queue && idx == 0))
+                if (legendary || surprise || (queue && idx == 0))
                 {
                     // LEGENDARY, ??? for a surprise level, or NEXT for the first one queued
-                    string badge = ultra ? "LEGENDARY" : legKind ? "???" : "NEXT";
-                    var bc = ultra ? Gold : legKind ? Dim : Orange;
+                    string badge = legendary ? "LEGENDARY" : surprise ? "???" : "NEXT";
+                    var bc = legendary ? Gold : surprise ? Dim : Orange;
                     float bw = 150;
                     Fill(content, PW - 44 - bw, y + 24, bw, 30, new Color(bc.r, bc.g, bc.b, 0.24f));
                     Label(content, badge, 20, bc, PW - 44 - bw, y + 27, bw, 28, TextAlignmentOptions.Top);
@@ -1281,7 +1280,7 @@ namespace BoxInfo
                 return;
             }
             int count = Int("count"), carts = Int("carts");
-            float value = F("value"), cart = F("cartValue"), best = F("best"), goal = F("goal"), haul = F("haul");
+            float value = Float("value"), cart = Float("cartValue"), best = Float("best"), goal = Float("goal"), haul = Float("haul");
 
             void Card(int n, string label, string big, string small, Color col)
             {
@@ -1354,7 +1353,7 @@ namespace BoxInfo
             }
         }
 
-        private float F(string key)
+        private float Float(string key)
         {
             if (data == null || !data.ContainsKey(key)) return 0f;
             // Whole numbers are accepted as well as floats.
