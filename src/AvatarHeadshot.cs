@@ -273,10 +273,10 @@ internal class AvatarHeadshot
 
     PlayerAvatar LiveAvatar() => FindLive(SteamId);
 
-    static PlayerAvatar FindLive(string SteamId)
+    static PlayerAvatar FindLive(string steamId)
     {
         // The constructor turns a null id into an empty one, which never matches.
-        if (string.IsNullOrEmpty(SteamId)) return null;
+        if (string.IsNullOrEmpty(steamId)) return null;
         try
         {
             var list = SemiFunc.PlayerGetList();
@@ -284,7 +284,7 @@ internal class AvatarHeadshot
             foreach (var pa in list)
             {
                 if (pa == null) continue;
-                if (Traverse.Create(pa).Field("steamID").GetValue() as string == SteamId) return pa;
+                if (Traverse.Create(pa).Field("steamID").GetValue() as string == steamId) return pa;
             }
         }
         catch
@@ -301,7 +301,6 @@ internal class AvatarHeadshot
 
         try
         {
-            float now;
             // Nothing but this class aims this camera.
             if (cam != null)
             {
@@ -330,7 +329,7 @@ internal class AvatarHeadshot
                 Target.texture = texture;
             }
 
-            now = Time.unscaledTime;
+            float now = Time.unscaledTime;
             if (now >= nextCheck)
             {
                 nextCheck = now + 0.5f;
@@ -494,11 +493,11 @@ internal class AvatarHeadshot
         if (idx == null) return new int[0];
 
         // This game's asset list, in index order.
-        System.Collections.IList mine = null;
+        IList mine = null;
         try
         {
             var mm = Traverse.Create(typeof(MetaManager)).Field("instance").GetValue();
-            mine = mm != null ? Traverse.Create(mm).Field("cosmeticAssets").GetValue() as System.Collections.IList : null;
+            mine = mm != null ? Traverse.Create(mm).Field("cosmeticAssets").GetValue() as IList : null;
         }
         catch
         {
@@ -603,20 +602,20 @@ internal class AvatarHeadshot
         if (viewDir == Vector3.zero) viewDir = cam.transform.forward;
         cam.fieldOfView = Lens;
 
-        var Size = Mathf.Max(headBounds.size.x, headBounds.size.z);
+        var width = Mathf.Max(headBounds.size.x, headBounds.size.z);
         // Framed height is the larger of the head's height and width, times 0.78, held to 0.05–3
         // m. Example: a head 0.30 tall and 0.25 wide frames at 0.234 m.
-        var Height = Mathf.Clamp(Mathf.Max(headBounds.size.y, Size) * 0.78f, 0.05f, 3f);
+        var height = Mathf.Clamp(Mathf.Max(headBounds.size.y, width) * 0.78f, 0.05f, 3f);
 
         // Once the card has shown a measured head, a measurement far off the
         // framed size is ignored and the framing is kept; close ones refit.
-        if (everFramed && headSize > 0f && (Height > headSize * 1.35f || Height < headSize * 0.75f))
+        if (everFramed && headSize > 0f && (height > headSize * 1.35f || height < headSize * 0.75f))
         {
-            Plugin.Log.LogDebug($"Profile avatar: kept the framing (measured {Height:0.00} m vs {headSize:0.00} m).");
+            Plugin.Log.LogDebug($"Profile avatar: kept the framing (measured {height:0.00} m vs {headSize:0.00} m).");
             framed = true;
             return;
         }
-        headSize = Height;
+        headSize = height;
         // The top of the frame sits 4% of the framed height below the head's top, and the centre
         // is half a height below that.
         var top = headBounds.max.y - headSize * 0.04f;   // a little headroom
@@ -625,12 +624,12 @@ internal class AvatarHeadshot
         // Distance fits half the head height into half the lens angle, then adds half the head's
         // width so the face, not the middle of the skull, sits at that distance. Example: height
         // 0.234, width 0.25 at 24°: 0.117 / tan 12° ≈ 0.55, plus 0.125 ≈ 0.675 m.
-        var distance = headSize * 0.5f / Mathf.Tan(Mathf.Deg2Rad * cam.fieldOfView * 0.5f) + Size * 0.5f;
+        var distance = headSize * 0.5f / Mathf.Tan(Mathf.Deg2Rad * cam.fieldOfView * 0.5f) + width * 0.5f;
         cam.transform.position = headCenter - viewDir * distance;
         cam.transform.rotation = Quaternion.LookRotation(viewDir, Vector3.up);
         // Near plane sits halfway to the front of the head, at least 0.05. Example: (0.675 - 0.25)
         // / 2 ≈ 0.21 m.
-        cam.nearClipPlane = Mathf.Max(0.05f, (distance - Size) * 0.5f);
+        cam.nearClipPlane = Mathf.Max(0.05f, (distance - width) * 0.5f);
         cam.farClipPlane = distance * 3f + headSize * 4f;
 
         if (!everFramed)

@@ -66,7 +66,7 @@ namespace BoxInfo
             "result screen_box ultra rare"
         };
 
-        static bool burstFolderTried;
+        static bool folderTried;
         static float nextSearch;
         static int searches;
 
@@ -81,11 +81,11 @@ namespace BoxInfo
             // The CosmeticTokenUI instance may not exist yet.
             if (!tokenRead) ReadTokenPrefab();
             // The crown and the menu gradient are tried once from the loose textures folder.
-            if (!burstFolderTried)
+            if (!folderTried)
             {
                 // The flag is set before loading, so a missing file is never looked up again.
                 // Search can still fill these from memory.
-                burstFolderTried = true;
+                folderTried = true;
                 if (Crown == null) Crown = FromFolder("Arena Crown");
                 if (MenuGradient == null) MenuGradient = FromFolder("menugradient1");
             }
